@@ -1,0 +1,8 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+public class FriendAvatar : MonoBehaviour
+{
+    public string fId;
+    public Image image;
+}
