@@ -225,6 +225,7 @@ public class SocialController : MonoBehaviour
         if(PlayerPrefs.GetString("FBUserID") != AccessToken.CurrentAccessToken.UserId){
             LevelsMap.ClearAllProgress();
             InitScript.Instance.DataReset();
+            getDataFromUser();
             PlayerPrefs.SetString("FBUserID", AccessToken.CurrentAccessToken.UserId);
         }
         // Local data is updated before the cloud fetch starts, so the server values read in
@@ -270,10 +271,11 @@ public class SocialController : MonoBehaviour
             {
                 profile.Remove(profileKey);
             }
-            // saveUserProfile and InitUserData start together; the playerdata row created by the
-            // first may not exist yet when GetUserData queries it.
-            StartCoroutine(saveUserProfile(profile));
+            // InitUserData and saveUserProfile start together; the playerdata row created by
+            // saveUserProfile may not exist yet when GetUserData queries it. InitUserData goes first,
+            // so a new row holds the values left after another account's progress is wiped.
             InitUserData();
+            StartCoroutine(saveUserProfile(profile));
         }
     }
 
@@ -403,7 +405,7 @@ public class SocialController : MonoBehaviour
             // One FBUserScore row is kept per user and level; repeat plays only update it.
             var scores = ParseObject.GetQuery("FBUserScore")
                 .WhereEqualTo("userid", ParseUser.CurrentUser)
-                .WhereEqualTo("level", level);
+                .WhereEqualTo("level", level.ToString());
             int oldscore = 0;
             var submitscore = scores.FindAsync().ContinueWith(t =>
             {
@@ -429,7 +431,7 @@ public class SocialController : MonoBehaviour
                     var scores2 = new ParseObject("FBUserScore");
                     scores2["userid"] = ParseUser.CurrentUser;
                     scores2["score"] = score;
-                    scores2["level"] = level;
+                    scores2["level"] = level.ToString();
                     scores2["stars"] = stars;
                     scores2["fbID"] = AccessToken.CurrentAccessToken.UserId;
                     scores2.SaveAsync();
