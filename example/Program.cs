@@ -4,7 +4,6 @@ using Assets.Plugins.SmartLevelsMap.Scripts;
 using Facebook.Unity;
 using Parse;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -54,7 +53,6 @@ public class Scene
             level.transform.SetParent(map.transform);
             map.MapLevels.Add(level);
         }
-        new GameObject("MapCamera").AddComponent<MapCamera>();
         MapFriendsParent = new GameObject("mapFriendsParent");
         var avatarPrefab = new GameObject("FriendAvatar");
         avatarPrefab.AddComponent<AvatarManager>().icon = avatarPrefab.AddComponent<Image>();

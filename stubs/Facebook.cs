@@ -67,7 +67,7 @@ namespace Facebook.Unity
             }
             var token = new AccessToken { UserId = id, TokenString = Guid.NewGuid().ToString("N") };
             AccessToken.CurrentAccessToken = token;
-            callback(new Result { RawResult = JsonSerializer.Serialize(new { user_id = id, access_token = token.TokenString, granted_permissions = permissions }) });
+            callback(new Result { RawResult = JsonSerializer.Serialize(new { user_id = id, access_token = token.TokenString }) });
         }
 
         public static void LogOut() => AccessToken.CurrentAccessToken = null;
