@@ -84,11 +84,9 @@ namespace Facebook.Unity
                 result.Error = "Not signed in";
             else if (edge == "picture")
                 result.Texture = new Texture2D(50, 50) { name = id };
-            else if (id != me)
-                result.Error = "Unsupported request: " + query;
-            else if (edge == "")
+            else if (id == me && edge == "")
                 result.RawResult = JsonSerializer.Serialize(new Dictionary<string, string> { ["id"] = me, ["first_name"] = account.FirstName });
-            else if (edge == "friends")
+            else if (id == me && edge == "friends")
                 result.RawResult = JsonSerializer.Serialize(new { data = account.FriendIds.Select(f => new { id = f }) });
             else
                 result.Error = "Unsupported request: " + query;

@@ -40,7 +40,8 @@ namespace Parse
             return ParseServer.Run(() =>
             {
                 if (ObjectId == null) ObjectId = Guid.NewGuid().ToString("N").Substring(0, 10);
-                var row = ParseServer.Table(ClassName).TryGetValue(ObjectId, out var stored) ? stored : ParseServer.Table(ClassName)[ObjectId] = new Dictionary<string, object>();
+                var table = ParseServer.Table(ClassName);
+                if (!table.TryGetValue(ObjectId, out var row)) table[ObjectId] = row = new Dictionary<string, object>();
                 foreach (var change in changes) row[change.Key] = change.Value;
                 return true;
             });
