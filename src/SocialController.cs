@@ -292,9 +292,7 @@ public class SocialController : MonoBehaviour
                 ras.SaveAsync();
             }
         });
-        // The loop also keeps waiting while the task is faulted or cancelled, so it ends only on
-        // successful completion.
-        while (!submitscore.IsCompleted || submitscore.IsCanceled || submitscore.IsFaulted)
+        while (!submitscore.IsCompleted)
             yield return null;
     }
     IEnumerator GetUserData()
