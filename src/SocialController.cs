@@ -548,7 +548,7 @@ public class SocialController : MonoBehaviour
             if (friendIds.Any())
             {
                 // The pattern matches the player and all friends as alternatives, e.g. ids 11, 22
-                // and 33 give 11|22|33.
+                // and 33 give 11|22|33; the query anchors it, so only whole ids match.
                 string regexp = AccessToken.CurrentAccessToken.UserId;
                 for (int i = 0; i < friendIds.Count; i++)
                 {
@@ -559,7 +559,7 @@ public class SocialController : MonoBehaviour
                 var queryFriends = ParseObject.GetQuery("FBUserScore")
                     .Include("userid")
                     .OrderByDescending("score")
-                     .WhereMatches("fbID", regexp, "")
+                     .WhereMatches("fbID", "^(" + regexp + ")$", "")
                      .WhereEqualTo("level", level.ToString())
                      .Limit(5);
                 // At most five top scores for the level across the player and friends are
@@ -614,7 +614,7 @@ public class SocialController : MonoBehaviour
                 friendsOnMapList.Clear();
 
                 var queryFriends = ParseObject.GetQuery("playerdata")
-                     .WhereMatches("fbid", regexp, "");
+                     .WhereMatches("fbid", "^(" + regexp + ")$", "");
 
                 Task task = queryFriends
                   .FindAsync().ContinueWith(t2 =>
