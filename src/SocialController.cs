@@ -5,7 +5,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using System.Threading.UnityTasks;
+using System.Threading.Tasks;
 using System.Linq;
 using Assets.Plugins.SmartLevelsMap.Scripts;
 [Serializable]
