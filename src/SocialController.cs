@@ -286,10 +286,10 @@ public class SocialController : MonoBehaviour
         var submitscore = scores.FindAsync().ContinueWith(t =>
         {
             var results = t.Result;
-            foreach (var ras in results.ToList<ParseObject>())
+            foreach (var row in results.ToList<ParseObject>())
             {
-                ras[key] = value;
-                ras.SaveAsync();
+                row[key] = value;
+                row.SaveAsync();
             }
         });
         while (!submitscore.IsCompleted)
@@ -410,17 +410,17 @@ public class SocialController : MonoBehaviour
                 var result = t.Result;
                 if (result.ToList<ParseObject>().Count() > 0)
                 {
-                    foreach (var ras in result)
+                    foreach (var row in result)
                     {
-                        oldscore = ras.Get<int>("score");
+                        oldscore = row.Get<int>("score");
                         // Score and stars are overwritten only on a strictly higher score, e.g.
                         // old 1200 and new 1500 saves 1500 with the new stars, while a tie of 1200
                         // keeps the stored stars.
                         if (score > oldscore)
                         {
-                            ras["score"] = score;
-                            ras["stars"] = stars;
-                            ras.SaveAsync();
+                            row["score"] = score;
+                            row["stars"] = stars;
+                            row.SaveAsync();
                         }
                     }
                 }
@@ -457,13 +457,13 @@ public class SocialController : MonoBehaviour
         {
             var result = t.Result;
             Debug.Log(result.ToList().Count + " get level");
-            foreach (var ras in result)
+            foreach (var row in result)
             {
                 Score sc = new Score();
-                ParseUser user = ras.Get<ParseUser>("userid");
+                ParseUser user = row.Get<ParseUser>("userid");
                 sc.playername = user.Username;
                 sc.userid = user.ObjectId;
-                sc.score = ras.Get<int>("score");
+                sc.score = row.Get<int>("score");
                 listscore.Add(sc);
             }
         });
@@ -486,13 +486,13 @@ public class SocialController : MonoBehaviour
         {
             var result = t.Result;
             Debug.Log(result.ToList().Count + " get level");
-            foreach (var ras in result)
+            foreach (var row in result)
             {
                 Score sc = new Score();
-                ParseUser user = ras.Get<ParseUser>("userid");
+                ParseUser user = row.Get<ParseUser>("userid");
                 sc.playername = user.Username;
                 sc.userid = user.ObjectId;
-                sc.score = ras.Get<int>("score");
+                sc.score = row.Get<int>("score");
                 listscore.Add(sc);
             }
         });
@@ -512,12 +512,12 @@ public class SocialController : MonoBehaviour
             UserData.levelScores.Clear();
             var result = t.Result;
             int count = 0;
-            foreach (var ras in result.ToList())
+            foreach (var row in result.ToList())
             {
                 // Add throws on a duplicate level, so two rows for one level would fault the task
                 // and the remaining rows would not be read.
-                UserData.levelStars.Add(int.Parse(ras["level"].ToString()), int.Parse(ras["stars"].ToString()));
-                UserData.levelScores.Add(int.Parse(ras["level"].ToString()), int.Parse(ras["score"].ToString()));
+                UserData.levelStars.Add(int.Parse(row["level"].ToString()), int.Parse(row["stars"].ToString()));
+                UserData.levelScores.Add(int.Parse(row["level"].ToString()), int.Parse(row["score"].ToString()));
                 count++;
             }
 
@@ -569,13 +569,13 @@ public class SocialController : MonoBehaviour
                   {
                       var result = t2.Result;
                       string result2 = string.Empty;
-                      foreach (var ras in result)
+                      foreach (var row in result)
                       {
                           resultsExists = true;
-                          ParseUser user = ras.Get<ParseUser>("userid");
+                          ParseUser user = row.Get<ParseUser>("userid");
                           result2 += user["displayname"];
                           result2 += " - ";
-                          result2 += ras.Get<int>("score");
+                          result2 += row.Get<int>("score");
                           result2 += "\n";
                       }
                   });
@@ -607,9 +607,9 @@ public class SocialController : MonoBehaviour
 
                 // Avatars from an earlier load are destroyed first so reloading does not leave
                 // duplicates on the map.
-                foreach (AvatarManager lis in friendsOnMapList)
+                foreach (AvatarManager avatarOnMap in friendsOnMapList)
                 {
-                    Destroy(lis.gameObject);
+                    Destroy(avatarOnMap.gameObject);
                 }
                 friendsOnMapList.Clear();
 
@@ -623,20 +623,20 @@ public class SocialController : MonoBehaviour
                       // because Unity objects must be made on the main thread.
                       var result = t2.Result;
                       string result2 = string.Empty;
-                      foreach (var ras in result)
+                      foreach (var row in result)
                       {
                           resultsExists = true;
 
-                          FriendsOnMap fdData = new FriendsOnMap();
+                          FriendsOnMap friendData = new FriendsOnMap();
                           // int.Parse throws if a row holds no number in UserLevels_, which would
                           // fault the task and leave the remaining friends unplaced.
-                          fdData.level = int.Parse(ras.Get<string>("UserLevels_"));
-                          fdData.fbID = ras.Get<string>("fbid");
-                          FriendsMapData.Add(fdData);
+                          friendData.level = int.Parse(row.Get<string>("UserLevels_"));
+                          friendData.fbID = row.Get<string>("fbid");
+                          FriendsMapData.Add(friendData);
 
-                          result2 += ras.Get<string>("fbid");
+                          result2 += row.Get<string>("fbid");
                           result2 += " - ";
-                          result2 += ras.Get<string>("UserLevels_");
+                          result2 += row.Get<string>("UserLevels_");
                           result2 += "\n";
                       }
                   });
@@ -647,9 +647,9 @@ public class SocialController : MonoBehaviour
 
                 if (task.IsCompleted)
                 {
-                    foreach (FriendsOnMap fdData in FriendsMapData)
+                    foreach (FriendsOnMap friendData in FriendsMapData)
                     {
-                        LoadFriedsMapData(fdData.level, fdData.fbID);
+                        LoadFriedsMapData(friendData.level, friendData.fbID);
                     }
 
                     if (Instance.loadingImage.activeSelf)
@@ -676,26 +676,26 @@ public class SocialController : MonoBehaviour
     public void LoadFriedsMapData(int position, string fbUserId = "")
     {
         GameObject avatar = Instantiate(friendAvatar_);
-        AvatarManager AM = avatar.GetComponent<AvatarManager>();
-        friendsOnMapList.Add(AM);
+        AvatarManager avatarManager = avatar.GetComponent<AvatarManager>();
+        friendsOnMapList.Add(avatarManager);
         // The player's own avatar uses the stored profile picture; friends are matched by id
         // against the loaded friend pictures.
         if (fbUserId == AccessToken.CurrentAccessToken.UserId)
         {
-            AM.icon.sprite = InitScript.profilePic;
+            avatarManager.icon.sprite = InitScript.profilePic;
         }
         else
         {
-            foreach (FriendAvatar pof in FacebookManager.THIS.listfrinds)
+            foreach (FriendAvatar friendAvatar in FacebookManager.THIS.listfrinds)
             {
-                if (fbUserId == pof.fId)
+                if (fbUserId == friendAvatar.fId)
                 {
 
-                    AM.icon.sprite = pof.image.sprite;
+                    avatarManager.icon.sprite = friendAvatar.image.sprite;
                 }
             }
         }
-        MapLevel ss = LevelsMap._instance.GetLevel(position);
+        MapLevel mapLevel = LevelsMap._instance.GetLevel(position);
         // Level 0 and the player's own avatar are moved far off screen at x 1000 rather than onto
         // a level.
         if (position == 0 || fbUserId == AccessToken.CurrentAccessToken.UserId)
@@ -704,7 +704,7 @@ public class SocialController : MonoBehaviour
         }
         else
         {
-            avatar.transform.position = ss.transform.position + new Vector3(0f, 0.8f, 0f);
+            avatar.transform.position = mapLevel.transform.position + new Vector3(0f, 0.8f, 0f);
         }
 
         // The avatar is parented after positioning, so the world position set above is kept.
