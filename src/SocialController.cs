@@ -297,7 +297,6 @@ public class SocialController : MonoBehaviour
     }
     IEnumerator GetUserData()
     {
-        ParseUser user = ParseUser.CurrentUser;
         // The boosters dictionary is replaced before the query, so callers see an empty set when
         // the player has no row yet.
         UserData.boosters = new Dictionary<string, string>();
@@ -511,14 +510,12 @@ public class SocialController : MonoBehaviour
             UserData.levelStars.Clear();
             UserData.levelScores.Clear();
             var result = t.Result;
-            int count = 0;
             foreach (var row in result.ToList())
             {
                 // Add throws on a duplicate level, so two rows for one level would fault the task
                 // and the remaining rows would not be read.
                 UserData.levelStars.Add(int.Parse(row["level"].ToString()), int.Parse(row["stars"].ToString()));
                 UserData.levelScores.Add(int.Parse(row["level"].ToString()), int.Parse(row["score"].ToString()));
-                count++;
             }
 
         });
@@ -563,20 +560,14 @@ public class SocialController : MonoBehaviour
                      .WhereEqualTo("level", level.ToString())
                      .Limit(5);
                 // At most five top scores for the level across the player and friends are
-                // collected; resultsExists is set if any are found.
+                // looked up; resultsExists is set if any are found.
                 Task task = queryFriends
                   .FindAsync().ContinueWith(t2 =>
                   {
                       var result = t2.Result;
-                      string result2 = string.Empty;
                       foreach (var row in result)
                       {
                           resultsExists = true;
-                          ParseUser user = row.Get<ParseUser>("userid");
-                          result2 += user["displayname"];
-                          result2 += " - ";
-                          result2 += row.Get<int>("score");
-                          result2 += "\n";
                       }
                   });
                 while (!task.IsCompleted)
@@ -622,7 +613,6 @@ public class SocialController : MonoBehaviour
                       // Rows are only collected here; the avatars are created after the wait,
                       // because Unity objects must be made on the main thread.
                       var result = t2.Result;
-                      string result2 = string.Empty;
                       foreach (var row in result)
                       {
                           resultsExists = true;
@@ -633,11 +623,6 @@ public class SocialController : MonoBehaviour
                           friendData.level = int.Parse(row.Get<string>("UserLevels_"));
                           friendData.fbID = row.Get<string>("fbid");
                           FriendsMapData.Add(friendData);
-
-                          result2 += row.Get<string>("fbid");
-                          result2 += " - ";
-                          result2 += row.Get<string>("UserLevels_");
-                          result2 += "\n";
                       }
                   });
                 while (!task.IsCompleted)
