@@ -10,7 +10,7 @@ using Xunit;
 
 // One class, so the tests run one after another: they share the stand-ins' in-memory state.
 // Each test uses its own accounts (ids of three digits, so no id holds another) and its own levels.
-public class JobTests
+public class SocialControllerTests
 {
     // The game started on a device that nobody has signed in on.
     static Scene NewScene()
